@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -146,6 +147,7 @@ namespace ScanSnapProcessor
                 string scanSnapManagerPath = GetScanSnapManagerPath();
                 if (!string.IsNullOrEmpty(scanSnapManagerPath))
                 {
+                    Process.Start(scanSnapManagerPath).WaitForInputIdle();
                     hWnd = ImageConnection.FindWindow("ScanSnap Manager MainWndClass", null);
                 }
                 if (hWnd == IntPtr.Zero)
