@@ -21,7 +21,7 @@ namespace ScanSnapProcessor
     {
         public struct COPYDATASTRUCT
         {
-            public int dwData;
+            public IntPtr dwData;
             public int cbData;
             public IntPtr lpData;
         }
@@ -103,7 +103,7 @@ namespace ScanSnapProcessor
             {
                 // 転送データの作成
                 COPYDATASTRUCT cd = new COPYDATASTRUCT();
-                cd.dwData = dwData;
+                cd.dwData = (IntPtr)dwData;
                 switch (dwData)
                 {
                     case 2:

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace ScanSnapProcessorTests
@@ -68,6 +69,21 @@ namespace ScanSnapProcessorTests
             Assert.False(new ScanSnapProcessor.ScanSnapProcessor().CopyFile(iniPath, dest));
             Assert.Empty(Directory.GetFiles(dest));
             Assert.True(File.Exists(Path.Combine(folder, "scan", "scan1.jpg")));
+        }
+
+        // WM_COPYDATA の COPYDATASTRUCT は (ULONG_PTR, DWORD, PVOID) の配置で渡す
+        [Fact]
+        public void CopyDataStructHasNativeLayout()
+        {
+            ScanSnapProcessor.ScanSnapProcessor.COPYDATASTRUCT cd = new ScanSnapProcessor.ScanSnapProcessor.COPYDATASTRUCT();
+            cd.cbData = 8;
+            cd.lpData = new IntPtr(0x1234);
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(cd));
+            Marshal.StructureToPtr(cd, p, false);
+
+            Assert.Equal(8, Marshal.ReadInt32(p, IntPtr.Size));
+            Assert.Equal(cd.lpData, Marshal.ReadIntPtr(p, 2 * IntPtr.Size));
+            Marshal.FreeHGlobal(p);
         }
     }
 }
