@@ -173,28 +173,28 @@ namespace ScanSnapProcessor
             // PfuSsMon.exe の場所を見つける
             string keyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\PfuSsMon.exe";
             UIntPtr key;
-            UInt32 REG_ACCESS_READ = 0x20019;     // Readアクセス
+            UInt32 KEY_READ = 0x20019;     // Readアクセス
 
             // レジストリキーのオープン
-            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, keyName, 0, REG_ACCESS_READ, out key) == 0)
+            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, keyName, 0, KEY_READ, out key) == 0)
                                                                                                   // ERROR_SUCCESS であれば、次の操作へ
             {
                 UInt32 MAX_PATH = 1024;
-                UInt32 regKind_t;
-                string restoreAppPath = null;
+                UInt32 regType;
+                string scanSnapManagerPath = null;
                 StringBuilder appPath = new StringBuilder((int)MAX_PATH);
 
                 // レジストリの値を取得
-                if (RegQueryValueEx(key, "", IntPtr.Zero, out regKind_t, appPath, ref MAX_PATH) == 0)
+                if (RegQueryValueEx(key, "", IntPtr.Zero, out regType, appPath, ref MAX_PATH) == 0)
                                                                                                          // ERROR_SUCCESS であれば、値を取得
                 {
-                    restoreAppPath = appPath.ToString();
+                    scanSnapManagerPath = appPath.ToString();
                 }
 
                 // レジストリキーのクローズ
                 RegCloseKey(key);
 
-                return restoreAppPath;
+                return scanSnapManagerPath;
             }
             return null;
         }
