@@ -139,9 +139,8 @@ namespace ScanSnapProcessor
 
         public int ExecuteScan()
         {
-            IntPtr hWnd = IntPtr.Zero;
             // ScanSnap Mangerのメインウィンドウのハンドルを取得
-            hWnd = ImageConnection.FindWindow("ScanSnap Manager MainWndClass", null);
+            IntPtr hWnd = ImageConnection.FindWindow("ScanSnap Manager MainWndClass", null);
             if (hWnd == IntPtr.Zero)
             {
                 string scanSnapManagerPath = GetScanSnapManagerPath();
@@ -203,11 +202,9 @@ namespace ScanSnapProcessor
         {
             // iniファイル解析
             StringBuilder iniKeyValue = new StringBuilder(260);
-            iniKeyValue.Remove(0, iniKeyValue.Length);
             GetPrivateProfileString("FILES", "File1", "", iniKeyValue, (uint)iniKeyValue.Capacity, iniFilePath);
-            string iniValue = iniKeyValue.ToString();
 
-            return iniValue;
+            return iniKeyValue.ToString();
         }
 
         public bool CopyFile(string iniFilePath, string destFolderPath)
